@@ -196,7 +196,7 @@ namespace MaplePlugin.Functions
       {
         outfile.WriteLine("interface(quiet=true);");
 
-        if (File.Exists(Plugin.LogFile))
+        if (File.Exists(Plugin.WithIncFile))
         {
           outfile.WriteLine(File.ReadAllText(Plugin.WithIncFile));
         }
