@@ -52,8 +52,8 @@ namespace MaplePlugin.Tests
         [Fact]
         public void MaplesErrorsComeBackAsStrings()
         {
-            // The closing block fails on a set whose members have no second operand.
-            Assert.StartsWith("\"Error, ", _sheet.Maple("\"{1,2}\""));
+            Assert.StartsWith("\"Error, ", _sheet.Maple("1/0"));
+            Assert.StartsWith("\"on line ", _sheet.Maple("\"x+*\""));
         }
 
         [Fact]
