@@ -205,7 +205,7 @@ namespace MaplePlugin
 			using (Process maple = Process.Start(new ProcessStartInfo
 			{
 				FileName = Plugin.IsRunningOnMono ? appPath : string.Format(@"""{0}""", appPath),
-				Arguments = inFile.Replace(@"\\", @"\"),
+				Arguments = string.Format(@"""{0}""", inFile.Replace(@"\\", @"\")),
 				WorkingDirectory = Plugin.MapleDir,
 				UseShellExecute = false, 
 				CreateNoWindow = true,
@@ -752,7 +752,7 @@ namespace MaplePlugin
 			g.TranslateTransform(lw, lh);
 			
 			RectangleF clrect = new RectangleF(0, 0, e.ClipRectangle.Width, e.ClipRectangle.Height);
-			g.Clip = new Region(clrect);
+			g.SetClip(clrect);
 
 			try
 			{
@@ -764,6 +764,7 @@ namespace MaplePlugin
 			DoPaint(e.Graphics, clrect);
 			g.Restore(state);
 			g.Clip = clip;
+			clip.Dispose();
 			g.SmoothingMode = oldsm;
 		}
 		#endregion

@@ -41,12 +41,13 @@ namespace MaplePlugin
                 {
                     ImageAnimator.UpdateFrames();
                 }
-                // The picture is stretched to the clip rectangle, so a partial repaint squeezes
-                // the whole image into the invalidated area. Coordinates are truncated to int.
-                e.Graphics.DrawImage(SessionsManager.Current.Specifics.BitmapFromNativeImage<Bitmap>(image), new Rectangle((int)e.ClipRectangle.X, (int)e.ClipRectangle.Y, (int)e.ClipRectangle.Width, (int)e.ClipRectangle.Height));
+                // The picture is drawn at the region's size from the clip origin, so a partial
+                // repaint does not squeeze it. Coordinates are truncated to int.
+                e.Graphics.DrawImage(SessionsManager.Current.Specifics.BitmapFromNativeImage<Bitmap>(image), new Rectangle((int)e.ClipRectangle.X, (int)e.ClipRectangle.Y, Size.Width, Size.Height));
             }
-            catch
+            catch (System.Exception ex)
             {
+                Plugin.LogError(ex.ToString());
             }
         }
 

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Reflection;
+using SMath.Manager;
 using Xunit;
 
 namespace MaplePlugin.Tests
@@ -54,6 +56,21 @@ namespace MaplePlugin.Tests
         {
             Assert.StartsWith("\"Error, ", _sheet.Maple("1/0"));
             Assert.StartsWith("\"on line ", _sheet.Maple("\"x+*\""));
+        }
+
+        [Fact]
+        public void ScriptPathsWithSpacesReachTheInterpreter()
+        {
+            // The temp folder is fixed for the process, so both jobs' runs are called with a script in a folder whose name has a space.
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Maple plug-in")).FullName;
+            string inFile = Path.Combine(dir, "in.tmp"), outFile = Path.Combine(dir, "out.tmp");
+            foreach (object job in new object[] { new Maple(new SessionProfile()), new Functions.maple(1) })
+            {
+                File.WriteAllText(inFile, string.Format("writeto(\"{0}\"):\n6*7;\nquit:\n", outFile));
+                File.WriteAllText(outFile, string.Empty);
+                job.GetType().GetMethod("ExecuteTask", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(job, new object[] { Plugin.MapleInterpreter, inFile });
+                Assert.Equal("42", File.ReadAllText(outFile).Trim());
+            }
         }
 
         [Fact]

@@ -245,7 +245,7 @@ namespace MaplePlugin.Functions
       using (Process p = Process.Start(new ProcessStartInfo()
       {
         FileName = Plugin.IsRunningOnMono ? appPath : string.Format("\"{0}\"", appPath),
-        Arguments = fileName.Replace(@"\\", @"\"),
+        Arguments = string.Format("\"{0}\"", fileName.Replace(@"\\", @"\")),
         WorkingDirectory = Plugin.MapleDir,
         UseShellExecute = false,
         CreateNoWindow = true,
