@@ -48,9 +48,9 @@ namespace MaplePlugin.Functions
 
       // A text entry wrapped in double quotes is sent to the engine verbatim, with only the quotes
       // removed, and the helper procedures are not written.
-      bool flag = entry.Type == TermType.Text && entry.ArgsCount == 0 && entry.Text.StartsWith("\"") && entry.Text.EndsWith("\"");
+      bool verbatim = entry.Type == TermType.Text && entry.ArgsCount == 0 && entry.Text.StartsWith("\"") && entry.Text.EndsWith("\"");
 
-      if (flag)
+      if (verbatim)
       {
         s = s.Trim(new char[] { '\"' });
       }
@@ -109,9 +109,9 @@ namespace MaplePlugin.Functions
           {
             // Each Greek letter becomes "(name)" in parentheses. ParseOutput matches that
             // parenthesized form to restore the letter.
-            bool greekSymbols = _greekSymbols.Keys.Intersect(newTerms[i].Text.ToCharArray().Select(c => c.ToString()).ToList()).Any();
+            bool hasGreekSymbols = _greekSymbols.Keys.Intersect(newTerms[i].Text.ToCharArray().Select(c => c.ToString()).ToList()).Any();
 
-            if (greekSymbols)
+            if (hasGreekSymbols)
             {
               foreach (var item in _greekSymbols)
               {
@@ -128,7 +128,7 @@ namespace MaplePlugin.Functions
             {
               newTerms[i].Text = string.Format("`{0}`", re.Replace(newTerms[i].Text, GlobalProfile.DecimalSymbolStandard.ToString()));
             }
-            else if (greekSymbols)
+            else if (hasGreekSymbols)
             {
               // Names containing Greek letters are backquoted even when they hold no decimal
               // symbol, so "(alpha)" stays inside one name.
@@ -192,7 +192,7 @@ namespace MaplePlugin.Functions
 
       Plugin.LogInfo("[->] {0}", s);
 
-      using (StreamWriter outfile = System.IO.File.CreateText(Path.GetFullPath(inFile)))
+      using (StreamWriter outfile = File.CreateText(Path.GetFullPath(inFile)))
       {
         outfile.WriteLine("interface(quiet=true);");
 
@@ -203,7 +203,7 @@ namespace MaplePlugin.Functions
 
         // The helper procedures are only needed when the entry was rewritten. Verbatim scripts
         // skip them.
-        if (!flag)
+        if (!verbatim)
         {
           outfile.WriteLine("smath_line := proc() local i: for i from 1 to nargs - 2 do args[i]; od: end:");
           outfile.WriteLine("smath_sum := proc() if nargs = 1 then sum( args[1] ); elif nargs = 2 then sum( args[1], args[2] ); elif nargs = 4 then sum( args[1], args[2] = args[3] .. args[4] ); fi: end:");
@@ -379,8 +379,8 @@ namespace MaplePlugin.Functions
         outString = ConvertGreekSymbolsFromMapleToSmath(outString);
         outString = new Regex(@"\s+").Replace(outString, "");
 
-        // This reverses the decimal-symbol change inside names. It must run before line 356
-        // removes the backquotes that delimit the names.
+        // This reverses the decimal-symbol change inside names. It must run before the
+        // backquotes that delimit the names are removed below.
         Regex re = new Regex(string.Format(@"(?<=`(?!\d)\w+)\{0}(?=\w+`)", GlobalProfile.DecimalSymbolStandard));
 
         if (re.IsMatch(outString))
@@ -427,12 +427,12 @@ namespace MaplePlugin.Functions
     public TermInfo GetTermInfo(string lang)
     {
       // An unknown language code falls back to the English description.
-      string key = _description.Any(p => p.Key.Equals(lang)) ? _description[lang] : _description["ENG"];
+      string description = _description.Any(p => p.Key.Equals(lang)) ? _description[lang] : _description["ENG"];
 
       return new TermInfo(
         Info.Text,
         Info.Type,
-        key,
+        description,
         FunctionSections.None,
         true,
         new ArgumentInfo[] { new ArgumentInfo(ArgumentSections.Text) }
