@@ -173,8 +173,8 @@ namespace MaplePlugin
 				// continuation. For example, 150 characters give two full chunks (0-69, 70-139)
 				// and a last line of 10 characters starting at 140. An exact multiple of 70 gives
 				// an empty last line.
-				int length = script.Length / 70;
-				for (i = 0; i < length; i++)
+				int fullChunks = script.Length / 70;
+				for (i = 0; i < fullChunks; i++)
 					sw.WriteLine(script.Substring(i * 70, 70) + @"\");
 
 				sw.WriteLine(script.Substring(i * 70, script.Length % 70));
@@ -315,16 +315,16 @@ namespace MaplePlugin
 			outString = new Regex(@"\s+").Replace(outString, "");
 
 			// postprocessing to cover smath behavior-definitions
-			Regex _behaviorRegex;
+			Regex behaviorRegex;
 			// Inside backtick-quoted names, the standard decimal symbol is replaced with the
 			// session's decimal symbol, so names keep the worksheet's form.
-			_behaviorRegex = new Regex(string.Format(@"(?<=`(?!\d)\w+)\{0}(?=\w+`)", SMath.Manager.GlobalProfile.DecimalSymbolStandard));
-			if (_behaviorRegex.IsMatch(outString))
-				outString = _behaviorRegex.Replace(outString, context.SessionProfile.DecimalSymbol.ToString());
+			behaviorRegex = new Regex(string.Format(@"(?<=`(?!\d)\w+)\{0}(?=\w+`)", SMath.Manager.GlobalProfile.DecimalSymbolStandard));
+			if (behaviorRegex.IsMatch(outString))
+				outString = behaviorRegex.Replace(outString, context.SessionProfile.DecimalSymbol.ToString());
 
-			_behaviorRegex = new Regex(string.Format(@"(?<=^([^`]|`[^`]*`)*)(?<!\{0})\bI\b", context.SessionProfile.DecimalSymbol), RegexOptions.ExplicitCapture);
-			if (_behaviorRegex.IsMatch(outString))
-				outString = _behaviorRegex.Replace(outString, @"i");
+			behaviorRegex = new Regex(string.Format(@"(?<=^([^`]|`[^`]*`)*)(?<!\{0})\bI\b", context.SessionProfile.DecimalSymbol), RegexOptions.ExplicitCapture);
+			if (behaviorRegex.IsMatch(outString))
+				outString = behaviorRegex.Replace(outString, @"i");
 
 			// replace `
 			outString = outString.Replace("`", "");
@@ -742,14 +742,14 @@ namespace MaplePlugin
 			var g = e.Graphics.Unwrap<System.Drawing.Graphics>();
 			SmoothingMode oldsm = g.SmoothingMode;
 			g.SmoothingMode = SmoothingMode.None;
-			float lw = e.ClipRectangle.Location.X;
-			float lh = e.ClipRectangle.Location.Y;
+			float left = e.ClipRectangle.Location.X;
+			float top = e.ClipRectangle.Location.Y;
 			
 			// Drawing is shifted to the clip origin and clipped to its size; state, clip and
 			// smoothing are restored afterwards.
 			GraphicsState state = g.Save();
 			Region clip = g.Clip;
-			g.TranslateTransform(lw, lh);
+			g.TranslateTransform(left, top);
 			
 			RectangleF clrect = new RectangleF(0, 0, e.ClipRectangle.Width, e.ClipRectangle.Height);
 			g.SetClip(clrect);
