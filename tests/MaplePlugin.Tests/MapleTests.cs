@@ -61,14 +61,14 @@ namespace MaplePlugin.Tests
         [Fact]
         public void ScriptPathsWithSpacesReachTheInterpreter()
         {
-            // The temp folder is fixed for the process, so both jobs' runs are called with a script in a folder whose name has a space.
+            // The temp folder is fixed for the process, so the region's and the function's runs are called with a script in a folder whose name has a space.
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Maple plug-in")).FullName;
             string inFile = Path.Combine(dir, "in.tmp"), outFile = Path.Combine(dir, "out.tmp");
-            foreach (object job in new object[] { new Maple(new SessionProfile()), new Functions.maple(1) })
+            foreach (object caller in new object[] { new Maple(new SessionProfile()), new Functions.maple(1) })
             {
                 File.WriteAllText(inFile, string.Format("writeto(\"{0}\"):\n6*7;\nquit:\n", outFile));
                 File.WriteAllText(outFile, string.Empty);
-                job.GetType().GetMethod("ExecuteTask", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(job, new object[] { Plugin.MapleInterpreter, inFile });
+                caller.GetType().GetMethod("ExecuteTask", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(caller, new object[] { Plugin.MapleInterpreter, inFile });
                 Assert.Equal("42", File.ReadAllText(outFile).Trim());
             }
         }

@@ -20,7 +20,7 @@ namespace MaplePlugin.Tests
         }
 
         [Fact]
-        public void WithoutTheInterpreterBothJobsAnswerFileNotFound()
+        public void WithoutTheInterpreterFunctionAndRegionAnswerFileNotFound()
         {
             var sheet = new Worksheet(Path.Combine(Path.GetTempPath(), "no-maple-here"));
             string expected = string.Format("\"File not found: {0}\"", Plugin.MapleInterpreter);
